@@ -17,6 +17,9 @@ namespace _20260607_parametricDDC_100
     private readonly int inputBytesPerSample; // 16bit=2 byte, 24bit=3 byte
     private readonly int inputBitsPerSample;  // 16 or 24
 
+    // Guards the fade-out state, which the UI thread changes while the audio thread is in Read.
+    private readonly object fadeLock = new object();
+
     // フェードアウト要求フラグ
     private bool fadeOutRequested = false;
 
@@ -93,25 +96,31 @@ namespace _20260607_parametricDDC_100
       const int FadeOutMs = 20;
 
       int sampleRate = this.WaveFormat.SampleRate;
-      fadeOutSamplesTotal = sampleRate * FadeOutMs / 1000;
-      fadeOutSamplesRemaining = fadeOutSamplesTotal;
-      fadeGain = 1.00;
+      lock (this.fadeLock)
+      {
+        fadeOutSamplesTotal = sampleRate * FadeOutMs / 1000;
+        fadeOutSamplesRemaining = fadeOutSamplesTotal;
+        fadeGain = 1.00;
 
-      // 最後に requested を立てる（競合対策）
-      this.fadeOutRequested = true;
+        // 最後に requested を立てる（競合対策）
+        this.fadeOutRequested = true;
 
-      // 終了フラグをクリア
-      this.FadeOutFinished = false;
+        // 終了フラグをクリア
+        this.FadeOutFinished = false;
+      }
     }
 
     /// <summary>フェードアウトをキャンセルして再生を継続する</summary>
     public void CancelFadeOut()
     {
-      this.fadeOutRequested = false;
-      this.fadeOutSamplesRemaining = 0;
-      this.fadeOutSamplesTotal = 0;
-      this.fadeGain = 1.00;
-      this.FadeOutFinished = false;
+      lock (this.fadeLock)
+      {
+        this.fadeOutRequested = false;
+        this.fadeOutSamplesRemaining = 0;
+        this.fadeOutSamplesTotal = 0;
+        this.fadeGain = 1.00;
+        this.FadeOutFinished = false;
+      }
     }
 
     // --- ピーク検出 ---
@@ -307,25 +316,28 @@ namespace _20260607_parametricDDC_100
         }
 
         // フェードアウト処理
-        if (this.fadeOutRequested)
+        lock (this.fadeLock)
         {
-          // Fade-out multiplies on top of any fade-in, so both can act on the same frame.
-          if (this.fadeOutSamplesRemaining > 0)
+          if (this.fadeOutRequested)
           {
-            // サンプル単位でリニアにゲインを下げる
-            this.fadeGain = (double)this.fadeOutSamplesRemaining / (double)this.fadeOutSamplesTotal;
-            outL *= this.fadeGain;
-            outR *= this.fadeGain;
-            this.fadeOutSamplesRemaining--;
-          }
-          else
-          {
-            // フェードアウト完了 → 無音を出力して終了フラグを立てる
-            outL = 0.0;
-            outR = 0.0;
-            // After the ramp, Read keeps producing silent frames instead of ending the stream. The
-            // caller must watch FadeOutFinished to stop.
-            this.FadeOutFinished = true;
+            // Fade-out multiplies on top of any fade-in, so both can act on the same frame.
+            if (this.fadeOutSamplesRemaining > 0)
+            {
+              // サンプル単位でリニアにゲインを下げる
+              this.fadeGain = (double)this.fadeOutSamplesRemaining / (double)this.fadeOutSamplesTotal;
+              outL *= this.fadeGain;
+              outR *= this.fadeGain;
+              this.fadeOutSamplesRemaining--;
+            }
+            else
+            {
+              // フェードアウト完了 → 無音を出力して終了フラグを立てる
+              outL = 0.0;
+              outR = 0.0;
+              // After the ramp, Read keeps producing silent frames instead of ending the stream. The
+              // caller must watch FadeOutFinished to stop.
+              this.FadeOutFinished = true;
+            }
           }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using NAudio.Wave;
 using Xunit;
 
@@ -79,6 +80,26 @@ namespace _20260607_parametricDDC_100.Tests
       Assert.Equal(80, provider.Read(buffer, 0, 80));
       Assert.All(buffer, b => Assert.Equal(0, b));
       Assert.True(provider.FadeOutFinished);
+    }
+
+    [Fact]
+    public void StopAndPlayDuringAReadNeverRaiseTheLevel()
+    {
+      BiquadPcmStereoTo24StereoWaveProvider provider =
+        Open(WriteWav(16, 2, Rate * 20, (frame, channel) => 0.5));
+      int[] output = null;
+      Thread audio = new Thread(() => output = ReadFrames(provider, Rate * 20));
+      audio.Start();
+
+      // The buttons' calls, made while the device's thread is inside Read.
+      while (audio.IsAlive)
+      {
+        provider.BeginFadeOut();
+        provider.CancelFadeOut();
+      }
+
+      audio.Join();
+      Assert.All(output, sample => Assert.InRange(Math.Abs(ToDouble(sample)), 0.0, 0.5001));
     }
 
     [Fact]
