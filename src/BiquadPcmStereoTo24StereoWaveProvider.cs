@@ -303,7 +303,7 @@ namespace _20260607_parametricDDC_100
           if (this.fadeInSamplesRemaining > 0)
           {
             double fadeInGain =
-              (double)(this.fadeInSamplesTotal - this.fadeInSamplesRemaining) / (double)this.fadeInSamplesTotal;
+              (double)(this.fadeInSamplesTotal - this.fadeInSamplesRemaining) / this.fadeInSamplesTotal;
             outL *= fadeInGain;
             outR *= fadeInGain;
             this.fadeInSamplesRemaining--;
@@ -324,7 +324,7 @@ namespace _20260607_parametricDDC_100
             if (this.fadeOutSamplesRemaining > 0)
             {
               // サンプル単位でリニアにゲインを下げる
-              this.fadeGain = (double)this.fadeOutSamplesRemaining / (double)this.fadeOutSamplesTotal;
+              this.fadeGain = (double)this.fadeOutSamplesRemaining / this.fadeOutSamplesTotal;
               outL *= this.fadeGain;
               outR *= this.fadeGain;
               this.fadeOutSamplesRemaining--;
